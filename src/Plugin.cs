@@ -14,6 +14,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
 {
     public static Plugin? Instance { get; private set; }
     internal Database? Db { get; private set; }
+    private readonly ILogger<Plugin> _logger;
 
     public override string Name => "JellyProfiles";
     public override Guid Id => Guid.Parse("d5e6f7a8-b9c0-1234-ef01-234567890abc");
@@ -28,6 +29,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
     {
         // Set before the database and injection steps so static access works even if those fail.
         Instance = this;
+        _logger  = logger;
         try
         {
             // A failed database open is logged and swallowed, so the plugin still loads with Db
@@ -42,6 +44,16 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         // Inject /JellyProfiles/jellyprofiles.js and .css
         ScriptInjector.Inject("JellyProfiles", Id.ToString(), "/JellyProfiles/jellyprofiles.js", "/JellyProfiles/jellyprofiles.css", ApplicationPaths, logger);
     }
+
+    /// <summary>
+    /// Jellyfin calls this when the plugin is uninstalled: it takes back what the constructor injected.
+    /// </summary>
+    public override void OnUninstalling()
+    {
+        ScriptInjector.Remove(Name, Id.ToString(), ApplicationPaths, _logger);
+        base.OnUninstalling();
+    }
+
     /// <summary>
     /// Exposes the embedded config page; the resource path is built from the namespace, so renaming
     /// the namespace breaks the lookup.

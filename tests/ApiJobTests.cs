@@ -36,6 +36,21 @@ public class ApiJobTests
     }
 
     [Fact]
+    public async Task PluginUninstall_RemovesInjectedTags()
+    {
+        await using var host = await StartAsync();
+        var index = Path.Combine(host.Data, "web", "index.html");
+        Assert.Contains("plugin=\"JellyProfiles\"", File.ReadAllText(index));
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await host.Call("bob", Delete, "/Plugins/" + Plugin.Instance!.Id)).Status);
+        Assert.Equal(HttpStatusCode.NoContent, (await host.Call("alice", Delete, "/Plugins/" + Plugin.Instance!.Id)).Status);
+
+        var html = File.ReadAllText(index);
+        Assert.DoesNotContain("plugin=\"JellyProfiles\"", html);
+        Assert.Contains("</body>", html);
+    }
+
+    [Fact]
     public async Task ViewProfile_HasUsernameAndFollowCounts()
     {
         await using var host = await StartAsync();
@@ -188,6 +203,20 @@ public class ApiJobTests
             Assert.Equal(HttpStatusCode.OK, (await host.Call("bob", Get, path)).Status);
             Assert.Equal(HttpStatusCode.OK, (await host.Call("alice", Get, path)).Status);
         }
+    }
+
+    [Fact]
+    public async Task WallDelete_ByAuthorOrAdministratorOnly()
+    {
+        await using var host = await StartAsync();
+        var bobs   = (await host.Call("bob",   Post, P + "wall/status", new { content = "bob's" })).Body.GetProperty("id").GetInt32();
+        var alices = (await host.Call("alice", Post, P + "wall/status", new { content = "alice's" })).Body.GetProperty("id").GetInt32();
+
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Call("bob", Delete, P + "wall/" + alices)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await host.Call("alice", Delete, P + "wall/" + bobs)).Status);
+
+        Assert.Empty((await host.Get("bob", P + $"profile/{Bob}/wall")).EnumerateArray());
+        Assert.Single((await host.Get("bob", P + $"profile/{Alice}/wall")).EnumerateArray());
     }
 
     [Fact]

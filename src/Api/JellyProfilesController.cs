@@ -237,7 +237,7 @@ public class JellyProfilesController : ControllerBase
         {
             if (!await IsServerAdminAsync(callerId))
                 return NotFound(new ErrorResponse { Error = "Post not found or not yours" });
-            Db.DeleteWallPost(id, callerId);
+            Db.DeleteAnyWallPost(id);
         }
         return Ok(new StatusResponse { Status = "post deleted" });
     }

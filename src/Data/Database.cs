@@ -233,6 +233,18 @@ public class Database
         return cmd.ExecuteNonQuery() > 0;
     }
 
+    /// <summary>
+    /// Deletes a post whoever wrote it, for a server administrator.
+    /// </summary>
+    public void DeleteAnyWallPost(int id)
+    {
+        using var conn = Open();
+        using var cmd  = conn.CreateCommand();
+        cmd.CommandText = "DELETE FROM wall_posts WHERE id=$id";
+        cmd.Parameters.AddWithValue("$id", id);
+        cmd.ExecuteNonQuery();
+    }
+
     private static List<WallPost> ReadWallPosts(SqliteCommand cmd)
     {
         var list = new List<WallPost>();
