@@ -1,4 +1,5 @@
 using System.Net;
+using System.Runtime.CompilerServices;
 using static JellyProfiles.Tests.StandIn;
 
 namespace JellyProfiles.Tests;
@@ -26,4 +27,20 @@ public class WebJobTests
         Assert.False((await host.Get("alice", configuration)).GetProperty("EnableProfiles").GetBoolean());
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await host.Call("bob", HttpMethod.Get, "/JellyProfiles/profile/" + Alice)).Status);
     }
+
+    [Fact]
+    public async Task ScriptAndStylesheet_ServeTheEmbeddedFiles()
+    {
+        await using var host = await StartAsync();
+        foreach (var (file, type) in new[] { ("jellyprofiles.js", "application/javascript"), ("jellyprofiles.css", "text/css") })
+        {
+            var response = await host.GetRaw("/JellyProfiles/" + file);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(type, response.Content.Headers.ContentType!.MediaType);
+            Assert.Equal(File.ReadAllText(Path.Combine(WebFolder(), file)), await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    private static string WebFolder([CallerFilePath] string testFile = "") =>
+        Path.Combine(Path.GetDirectoryName(testFile)!, "..", "src", "web");
 }
