@@ -54,6 +54,9 @@
 
     function fail(err) { say(err && err.message ? err.message : String(err), true); }
 
+    // Deletes on the server, then takes the row off the page.
+    function drop(row, path) { api('DELETE', path).then(function () { row.remove(); }).catch(fail); }
+
     // Clears the panel and shows a titled view.
     function show(title, nodes) {
         say('');
@@ -105,9 +108,7 @@
             page++;
             api('GET', 'profile/' + userId + '/wall?page=' + page + '&pageSize=' + PAGE_SIZE).then(function (posts) {
                 posts.forEach(function (post) {
-                    var row = renderPost(post, userId === me() ? function () {
-                        api('DELETE', 'wall/' + post.id).then(function () { row.remove(); }).catch(fail);
-                    } : null);
+                    var row = renderPost(post, userId === me() ? function () { drop(row, 'wall/' + post.id); } : null);
                     list.appendChild(row);
                 });
                 more.hidden = posts.length < PAGE_SIZE;
@@ -224,7 +225,7 @@
                         el('b', { textContent: m.fromUsername + ': ' }),
                         el('span', { textContent: m.content }),
                         el('small', { textContent: when(m.createdAt) }),
-                        btn('Delete', function () { api('DELETE', 'messages/' + m.id).then(function () { row.remove(); }).catch(fail); })
+                        btn('Delete', function () { drop(row, 'messages/' + m.id); })
                     ]);
                     return row;
                 })),
@@ -258,7 +259,7 @@
                     el('a', { href: '#/details?id=' + encodeURIComponent(item.itemId), textContent: item.itemName || item.itemId }),
                     el('span', { textContent: item.itemType ? ' (' + item.itemType + ')' : '' }),
                     el('small', { textContent: when(item.createdAt) }),
-                    btn('Dismiss', function () { api('DELETE', 'share/' + item.id).then(function () { row.remove(); }).catch(fail); })
+                    btn('Dismiss', function () { drop(row, 'share/' + item.id); })
                 ]);
                 return row;
             }))]);
