@@ -2,6 +2,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MediaBrowser.Common.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -164,10 +165,10 @@ public static class ScriptInjector
         {
             var indexPath = Path.Combine(appPaths.WebPath ?? "", "index.html");
             if (!File.Exists(indexPath)) return;
-            // Drops whole lines containing the marker, which works because the tags were written
-            // on their own lines.
-            var lines = File.ReadAllText(indexPath).Split('\n').Where(l => !l.Contains($"plugin=\"{pluginName}\"")).ToArray();
-            File.WriteAllText(indexPath, string.Join('\n', lines));
+            // Drops each marked tag with the newline written after it, leaving the page's own markup
+            // on the same line.
+            var html = Regex.Replace(File.ReadAllText(indexPath), $"<(script|link) plugin=\"{Regex.Escape(pluginName)}\"[^>]*>(</script>)?\n", "");
+            File.WriteAllText(indexPath, html);
         }
         catch { }
     }

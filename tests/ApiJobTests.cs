@@ -38,16 +38,18 @@ public class ApiJobTests
     [Fact]
     public async Task PluginUninstall_RemovesInjectedTags()
     {
-        await using var host = await StartAsync();
-        var index = Path.Combine(host.Data, "web", "index.html");
+        var data  = Directory.CreateTempSubdirectory("jellyprofiles-").FullName;
+        var index = Path.Combine(data, "web", "index.html");
+        var page  = "<!DOCTYPE html><html><body><div id=\"main\"></div></body></html>";
+        Directory.CreateDirectory(Path.GetDirectoryName(index)!);
+        File.WriteAllText(index, page);
+        await using var host = await StartAsync(data);
         Assert.Contains("plugin=\"JellyProfiles\"", File.ReadAllText(index));
 
         Assert.Equal(HttpStatusCode.Forbidden, (await host.Call("bob", Delete, "/Plugins/" + Plugin.Instance!.Id)).Status);
         Assert.Equal(HttpStatusCode.NoContent, (await host.Call("alice", Delete, "/Plugins/" + Plugin.Instance!.Id)).Status);
 
-        var html = File.ReadAllText(index);
-        Assert.DoesNotContain("plugin=\"JellyProfiles\"", html);
-        Assert.Contains("</body>", html);
+        Assert.Equal(page, File.ReadAllText(index));
     }
 
     [Fact]
@@ -192,13 +194,14 @@ public class ApiJobTests
     // ── Rules the jobs rest on ──
 
     [Fact]
-    public async Task PrivateProfileAndWall_OnlyOwnerAndAdministratorSee()
+    public async Task PrivateProfileWallAndFollows_OnlyOwnerAndAdministratorSee()
     {
         await using var host = await StartAsync();
         await host.Call("bob", Put, P + "profile", new { isPublic = false });
 
-        foreach (var path in new[] { P + "profile/" + Bob, P + $"profile/{Bob}/wall" })
+        foreach (var path in new[] { P + "profile/" + Bob, P + $"profile/{Bob}/wall", P + $"profile/{Bob}/followers", P + $"profile/{Bob}/following" })
         {
+            Assert.Equal(HttpStatusCode.Unauthorized, (await host.Call(null, Get, path)).Status);
             Assert.Equal(HttpStatusCode.Forbidden, (await host.Call("carol", Get, path)).Status);
             Assert.Equal(HttpStatusCode.OK, (await host.Call("bob", Get, path)).Status);
             Assert.Equal(HttpStatusCode.OK, (await host.Call("alice", Get, path)).Status);
@@ -225,9 +228,9 @@ public class ApiJobTests
         await using var host = await StartAsync();
         await host.Call("bob", Post, P + "block/" + Carol);
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await host.Call("carol", Post, P + "follow/" + Bob)).Status);
         foreach (var (from, to) in new[] { ("carol", Bob), ("bob", Carol) })
         {
+            Assert.Equal(HttpStatusCode.Forbidden, (await host.Call(from, Post, P + "follow/" + to)).Status);
             Assert.Equal(HttpStatusCode.Forbidden, (await host.Call(from, Post, P + "messages", new { toUserId = to, content = "hi" })).Status);
             Assert.Equal(HttpStatusCode.Forbidden, (await host.Call(from, Post, P + "share", new { toUserId = to, itemId = "item1" })).Status);
         }
@@ -238,14 +241,16 @@ public class ApiJobTests
     public async Task Messages_DeleteHidesForCallerOnlyAndInboxHasOneRowPerPartner()
     {
         await using var host = await StartAsync();
-        var hi = (await host.Call("alice", Post, P + "messages", new { toUserId = Bob, content = "hi" })).Body.GetProperty("id").GetInt32();
         await host.Call("bob", Post, P + "messages", new { toUserId = Alice, content = "hey" });
         await host.Call("carol", Post, P + "messages", new { toUserId = Bob, content = "hello" });
+        await Task.Delay(1100); // times are in whole seconds
+        var hi = (await host.Call("alice", Post, P + "messages", new { toUserId = Bob, content = "hi" })).Body.GetProperty("id").GetInt32();
 
         Assert.Equal(2, (await host.Get("bob", P + "messages/inbox")).GetArrayLength());
 
         Assert.Equal(HttpStatusCode.NotFound, (await host.Call("carol", Delete, P + "messages/" + hi)).Status);
         Assert.Equal(HttpStatusCode.OK, (await host.Call("bob", Delete, P + "messages/" + hi)).Status);
+        Assert.Equal(["hello", "hey"], Names(await host.Get("bob", P + "messages/inbox"), "content").Order());
         Assert.Equal(["hey"], Names(await host.Get("bob", P + "messages/thread/" + Alice), "content"));
         Assert.Equal(["hey", "hi"], Names(await host.Get("alice", P + "messages/thread/" + Bob), "content").Order());
     }

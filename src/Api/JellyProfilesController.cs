@@ -108,7 +108,6 @@ public class JellyProfilesController : ControllerBase
         catch { /* fall through to fallback */ }
 
         var fallback = $"User_{userId[..Math.Min(8, userId.Length)]}";
-        _usernameCache[userId] = fallback;
         return fallback;
     }
 
@@ -252,7 +251,7 @@ public class JellyProfilesController : ControllerBase
             return Unauthorized(new ErrorResponse { Error = "Not authenticated" });
         if (callerId == targetUserId)
             return BadRequest(new ErrorResponse { Error = "Cannot follow yourself" });
-        if (Db.IsBlocked(targetUserId, callerId))
+        if (Db.IsBlocked(targetUserId, callerId) || Db.IsBlocked(callerId, targetUserId))
             return StatusCode(403, new ErrorResponse { Error = "Cannot follow this user" });
 
         Db.Follow(callerId, targetUserId);
@@ -283,6 +282,15 @@ public class JellyProfilesController : ControllerBase
     [HttpGet("profile/{userId}/followers")]
     public async Task<IActionResult> GetFollowers(string userId)
     {
+        var callerId = GetCallerId();
+        if (callerId == null)
+            return Unauthorized(new ErrorResponse { Error = "Not authenticated" });
+
+        var owner     = Db.GetOrCreateProfile(userId, "");
+        var isPrivate = !owner.IsPublic && callerId != userId;
+        if (isPrivate && !await IsServerAdminAsync(callerId))
+            return StatusCode(403, new ErrorResponse { Error = "This profile is private" });
+
         var ids = Db.GetFollowerIds(userId);
         var entries = await Task.WhenAll(ids.Select(async id => new FollowEntry
         {
@@ -295,6 +303,15 @@ public class JellyProfilesController : ControllerBase
     [HttpGet("profile/{userId}/following")]
     public async Task<IActionResult> GetFollowing(string userId)
     {
+        var callerId = GetCallerId();
+        if (callerId == null)
+            return Unauthorized(new ErrorResponse { Error = "Not authenticated" });
+
+        var owner     = Db.GetOrCreateProfile(userId, "");
+        var isPrivate = !owner.IsPublic && callerId != userId;
+        if (isPrivate && !await IsServerAdminAsync(callerId))
+            return StatusCode(403, new ErrorResponse { Error = "This profile is private" });
+
         var ids = Db.GetFollowingIds(userId);
         var entries = await Task.WhenAll(ids.Select(async id => new FollowEntry
         {

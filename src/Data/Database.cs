@@ -397,8 +397,8 @@ public class Database
               AND createdAt = (
                 SELECT MAX(createdAt) FROM messages m2
                 WHERE
-                  ((m2.fromUserId=$u AND m2.toUserId = CASE WHEN m.fromUserId=$u THEN m.toUserId ELSE m.fromUserId END)
-                   OR (m2.toUserId=$u AND m2.fromUserId = CASE WHEN m.fromUserId=$u THEN m.toUserId ELSE m.fromUserId END))
+                  ((m2.fromUserId=$u AND m2.isDeletedBySender=0 AND m2.toUserId = CASE WHEN m.fromUserId=$u THEN m.toUserId ELSE m.fromUserId END)
+                   OR (m2.toUserId=$u AND m2.isDeletedByReceiver=0 AND m2.fromUserId = CASE WHEN m.fromUserId=$u THEN m.toUserId ELSE m.fromUserId END))
               )
             GROUP BY
               CASE WHEN fromUserId=$u THEN toUserId ELSE fromUserId END
