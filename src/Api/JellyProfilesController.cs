@@ -123,6 +123,14 @@ public class JellyProfilesController : ControllerBase
         return Task.FromResult(false);
     }
 
+    /// <summary>A private profile's wall and follow lists are seen only by its owner and server admins.</summary>
+    private async Task<bool> CanSeeProfileAsync(string callerId, string userId)
+    {
+        var owner     = Db.GetOrCreateProfile(userId, "");
+        var isPrivate = !owner.IsPublic && callerId != userId;
+        return !isPrivate || await IsServerAdminAsync(callerId);
+    }
+
     private async Task<UserProfile> EnrichProfileAsync(UserProfile p)
     {
         p.Username        = await ResolveUsernameAsync(p.UserId);
@@ -182,9 +190,7 @@ public class JellyProfilesController : ControllerBase
             return Unauthorized(new ErrorResponse { Error = "Not authenticated" });
 
         // Private-profile check
-        var wallOwner = Db.GetOrCreateProfile(userId, "");
-        var isPrivate = !wallOwner.IsPublic && callerId != userId;
-        if (isPrivate && !await IsServerAdminAsync(callerId))
+        if (!await CanSeeProfileAsync(callerId, userId))
             return StatusCode(403, new ErrorResponse { Error = "This profile is private" });
 
         var posts    = Db.GetWallPosts(userId, pageSize, (page - 1) * pageSize);
@@ -286,9 +292,7 @@ public class JellyProfilesController : ControllerBase
         if (callerId == null)
             return Unauthorized(new ErrorResponse { Error = "Not authenticated" });
 
-        var owner     = Db.GetOrCreateProfile(userId, "");
-        var isPrivate = !owner.IsPublic && callerId != userId;
-        if (isPrivate && !await IsServerAdminAsync(callerId))
+        if (!await CanSeeProfileAsync(callerId, userId))
             return StatusCode(403, new ErrorResponse { Error = "This profile is private" });
 
         var ids = Db.GetFollowerIds(userId);
@@ -307,9 +311,7 @@ public class JellyProfilesController : ControllerBase
         if (callerId == null)
             return Unauthorized(new ErrorResponse { Error = "Not authenticated" });
 
-        var owner     = Db.GetOrCreateProfile(userId, "");
-        var isPrivate = !owner.IsPublic && callerId != userId;
-        if (isPrivate && !await IsServerAdminAsync(callerId))
+        if (!await CanSeeProfileAsync(callerId, userId))
             return StatusCode(403, new ErrorResponse { Error = "This profile is private" });
 
         var ids = Db.GetFollowingIds(userId);
