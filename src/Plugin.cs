@@ -1,4 +1,3 @@
-using MediaBrowser.Common;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Model.Plugins;
@@ -42,7 +41,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         }
 
         // Inject /JellyProfiles/jellyprofiles.js and .css
-        ScriptInjector.Inject("JellyProfiles", Id.ToString(), "/JellyProfiles/jellyprofiles.js", "/JellyProfiles/jellyprofiles.css", ApplicationPaths, logger);
+        ScriptInjector.Inject(Name, Id.ToString(), "/JellyProfiles/jellyprofiles.js", "/JellyProfiles/jellyprofiles.css", ApplicationPaths, logger);
     }
 
     /// <summary>

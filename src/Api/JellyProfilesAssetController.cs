@@ -1,6 +1,5 @@
 using System.IO;
 using System.Reflection;
-using MediaBrowser.Controller.Plugins;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
