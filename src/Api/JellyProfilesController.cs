@@ -107,8 +107,7 @@ public class JellyProfilesController : ControllerBase
         }
         catch { /* fall through to fallback */ }
 
-        var fallback = $"User_{userId[..Math.Min(8, userId.Length)]}";
-        return fallback;
+        return $"User_{userId[..Math.Min(8, userId.Length)]}";
     }
 
     private Task<bool> IsServerAdminAsync(string userId)
@@ -573,7 +572,6 @@ public class JellyProfilesController : ControllerBase
                     })
                     .Where(u => u.userId != callerId && !blocked.Contains(u.userId))
                     .OrderBy(u => u.username)
-                    .Select(u => new { u.userId, u.username })
                     .ToList();
 
                 // Warm username cache
